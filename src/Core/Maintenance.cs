@@ -27,4 +27,20 @@ public static class Maintenance
         text = ProductKey.Replace(text, "<redacted>");
         return LongToken.Replace(text, "<redacted>");
     }
+
+    /// <summary>Free bytes on the drive of <paramref name="dir"/>, which need not exist yet; 0 when unknown.</summary>
+    public static long FreeSpace(string dir)
+    {
+        try
+        {
+            var existing = new DirectoryInfo(Path.GetFullPath(dir));
+            while (existing is not null && !existing.Exists) existing = existing.Parent;
+            return existing is null ? 0 : new DriveInfo(existing.FullName).AvailableFreeSpace;
+        }
+        catch (Exception ex)
+        {
+            Log.Write("free space: " + ex.GetType().Name);
+            return 0;
+        }
+    }
 }

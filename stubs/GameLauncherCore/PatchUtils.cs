@@ -1,5 +1,6 @@
 // Stand-in for the outside patch library (GameLauncherCore): the release description and the
 // record of the installed version that the patcher keeps in each folder it installs into.
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace GameLauncherCore;
@@ -56,6 +57,39 @@ public static class PatchUtils
         }
     }
 
+    /// <summary>Records <paramref name="release"/> as installed; written aside and moved in, so a record is
+    /// never half written.</summary>
+    public static void WriteRecord(VersionInfo release, string appName, string directory)
+    {
+        var path = GetVersionRecordPath(appName, directory);
+        File.WriteAllText(path + ".tmp", Serialize(release));
+        File.Move(path + ".tmp", path, overwrite: true);
+    }
+
     public static VersionInfo Parse(string json) =>
         JsonSerializer.Deserialize<VersionInfo>(json, Json) ?? throw new JsonException("empty version info");
+
+    public static string Serialize(VersionInfo release) => JsonSerializer.Serialize(release, Json);
+
+    public static async Task<string> HashFileAsync(string path, CancellationToken ct)
+    {
+        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, useAsync: true);
+        return Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, ct));
+    }
+
+    /// <summary>Describes a release folder as the update host publishes it: every file in it but the
+    /// version file itself.</summary>
+    public static VersionInfo CreateVersionInfo(string appName, string version, string folder, string versionFileName)
+    {
+        var files = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
+            .Where(p => !string.Equals(Path.GetFileName(p), versionFileName, StringComparison.OrdinalIgnoreCase))
+            .Order(StringComparer.Ordinal)
+            .Select(p => new VersionFile
+            {
+                Path = Path.GetRelativePath(folder, p).Replace(Path.DirectorySeparatorChar, '/'),
+                Size = new FileInfo(p).Length,
+                Sha256 = HashFileAsync(p, CancellationToken.None).GetAwaiter().GetResult(),
+            });
+        return new VersionInfo { Name = appName, Version = version, Files = files.ToList() };
+    }
 }
