@@ -67,5 +67,4 @@ public class PrerequisitesTests
     [InlineData(24576, 3)]
     public void TheTierFollowsTheVideoMemoryRow(long vramMb, int? tier) =>
         Assert.Equal(tier, new PcInfo { VramBytes = vramMb << 20 }.Tier());
-
 }
