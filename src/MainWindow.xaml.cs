@@ -1065,7 +1065,7 @@ public partial class MainWindow : Window
                     var kind = Prerequisites.ClassifyGameExit(code, ran);
                     // A normal session ends silently; only short runs or loader and runtime codes
                     // go on to the checks below.
-                    if (kind == GameExitKind.Played) return; // closed by the player after a session
+                    if (kind == GameExitKind.None) return; // closed by the player after a session
 
                     Log.Write($"game exited with code {code} ({Prerequisites.CodeText(code)}) after {ran.TotalSeconds:0} s: {kind}");
                     // Damaged files skip the runtime dialog: a full verification is requested and
@@ -1328,7 +1328,7 @@ public partial class MainWindow : Window
             bool verified = false;
             // The system is checked again only for a started installer whose exit code asks for
             // it; Decide gets verified = false otherwise.
-            if (run.Launch == PrereqLaunch.Started && Prerequisites.NeedsRecheck(run.ExitCode))
+            if (run.Launch == InstallLaunch.Ran && Prerequisites.NeedsRecheck(run.ExitCode))
             {
                 var after = await CheckPrerequisites();
                 Log.Write("prereq after install: " + after.Describe());
