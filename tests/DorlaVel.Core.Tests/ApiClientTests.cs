@@ -24,6 +24,21 @@ public class ApiClientTests
     }
 
     [Fact]
+    public async Task NewsComeInTheAskedLanguageWithTheirImages()
+    {
+        using var site = new TestServer(r => r.PathAndQuery.StartsWith("/img/")
+            ? new TestServer.Response(200, new byte[] { 1, 2, 3 }, "image/bmp")
+            : TestServer.Json(200, """{"items":[{"title":"Neuigkeiten","image":"IMAGE","url":"https://site/de/news/a"}]}"""));
+        var api = new ApiClient(site.Url + "/api", "1.0");
+
+        var news = await api.News("zh", 3);
+        Assert.Equal("/api/feed/news.json?lang=zh&limit=3", site.Requests.Last().PathAndQuery);
+        Assert.Equal("Neuigkeiten", news.Single().Title);
+        Assert.Equal(new byte[] { 1, 2, 3 }, await api.Bytes(site.Url + "/img/a.bmp"));
+        Assert.Null(await api.Bytes($"http://127.0.0.1:{TestData.FreePort()}/img/a.bmp"));
+    }
+
+    [Fact]
     public async Task TheSitesErrorEnvelopeBecomesStatusAndCode()
     {
         using var site = new TestServer(_ => TestServer.Json(403, """{"error":"No game access","code":"no-entitlement"}"""));

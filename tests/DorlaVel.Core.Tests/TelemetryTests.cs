@@ -34,6 +34,28 @@ public class TelemetryTests
     }
 
     [Fact]
+    public async Task AGameLaunchIsFollowedByItsExit()
+    {
+        TestData.FreshDataFolder();
+        using var site = new TestServer(_ => TestServer.Json(200, "{}"));
+        using var telemetry = new Telemetry(site.Url + "/api", "1.0", () => null!, enabled: true);
+
+        var game = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", "--version") { RedirectStandardOutput = true })!;
+        telemetry.GameLaunched(game, "1.0.7");
+        game.EnableRaisingEvents = true;
+
+        var events = new List<JsonNode>();
+        for (int i = 0; i < 100 && !events.Any(e => (string?)e["type"] == "game_exit"); i++)
+        {
+            await Task.Delay(100);
+            await telemetry.FlushAsync(CancellationToken.None);
+            events = site.Requests.SelectMany(r => JsonNode.Parse(r.Text)!["events"]!.AsArray()).Select(e => e!).ToList();
+        }
+        Assert.Equal("1.0.7", (string?)events.Single(e => (string?)e["type"] == "game_launch")["props"]!["version"]);
+        Assert.Equal(0, (int)events.Single(e => (string?)e["type"] == "game_exit")["props"]!["exitCode"]!);
+    }
+
+    [Fact]
     public async Task AStaleTokenIsRetriedOnceWithoutIt()
     {
         TestData.FreshDataFolder();

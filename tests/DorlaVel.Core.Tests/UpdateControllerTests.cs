@@ -169,6 +169,57 @@ public class UpdateControllerTests
     }
 
     [Fact]
+    public async Task AStalledCheckCancelledBeforePlayEndsInATimeout()
+    {
+        using var host = new TestServer(_ => { Thread.Sleep(3000); return TestServer.Json(200, "{}"); });
+        config.GameUpdatesUrl = host.Url + "/updates/";
+        var pass = Pass(updater.CheckGame);
+        await Task.Delay(300);
+        updater.Cancel(timeout: true);
+
+        Assert.Equal((UpdateState.Failed, Strings.T("err.timeout")), (await pass).Last());
+    }
+
+    [Fact]
+    public async Task CheckAndInstallNowAsksOnceForTheInstall()
+    {
+        PublishGame("1.0", Exe);
+        await Pass(updater.PatchGame);
+        PublishGame("1.1", Exe, Pak);
+
+        Assert.Equal(UpdateState.UpdateAvailable, (await Pass(updater.CheckAndInstallNow)).Last().State);
+        Assert.True(updater.ConsumeForceInstall());
+        Assert.False(updater.ConsumeForceInstall());
+        await Pass(updater.CheckGame);
+        Assert.False(updater.ConsumeForceInstall());
+    }
+
+    [Fact]
+    public async Task TheLauncherUpdatesItselfInItsOwnFolder()
+    {
+        // On Windows the update ends by restarting the process, which would end the test run.
+        if (OperatingSystem.IsWindows()) return;
+        var release = Path.Combine(root, "launcher");
+        Publish(release, UpdateController.LauncherApp, "2.0", ("launcher-update-test.txt", Bytes(700, 3)));
+        config.UpdatesUrl = new Uri(release + "/").AbsoluteUri;
+        PublishGame("1.0", Exe);
+        var placed = Path.Combine(LauncherConfig.LauncherDirectory, "launcher-update-test.txt");
+        try
+        {
+            var states = await Pass(updater.UpdateLauncher);
+            Assert.Equal(UpdateState.UpdatingLauncher, states[0].State);
+            Assert.Equal(Bytes(700, 3), File.ReadAllBytes(placed));
+            Assert.Equal("2.0", PatchUtils.GetCurrentAppVersion(UpdateController.LauncherApp, LauncherConfig.LauncherDirectory));
+            Assert.False(updater.LauncherUpdatePending);
+        }
+        finally
+        {
+            File.Delete(placed);
+            File.Delete(PatchUtils.GetVersionRecordPath(UpdateController.LauncherApp, LauncherConfig.LauncherDirectory));
+        }
+    }
+
+    [Fact]
     public async Task AnUnreachableHostFailsAndTheGameStaysInstalled()
     {
         PublishGame("1.0", Exe, Pak);
