@@ -335,9 +335,8 @@ public sealed class UpdateController
     /// <summary>Fetches <paramref name="files"/> after checking that they fit on the drive.</summary>
     private async Task Download(Patcher patcher, List<VersionFile> files, string dir, CancellationToken ct)
     {
-        long total = Sum(files);
-        if (total == 0) return;
-        long free = Maintenance.FreeSpace(dir);
+        if (files.Count == 0) return;
+        long total = Sum(files), free = Maintenance.FreeSpace(dir);
         if (free > 0 && free < total)
             throw new UpdateFailure(Strings.T("err.spaceNeeded", Path.GetPathRoot(Path.GetFullPath(dir)),
                 Strings.Size(total), Strings.Size(free)));
@@ -345,7 +344,7 @@ public sealed class UpdateController
         await patcher.DownloadAsync(files, dir, done =>
         {
             long speed = (long)(done / Math.Max(0.001, clock.Elapsed.TotalSeconds));
-            ReportProgress((int)(done * 100 / total),
+            ReportProgress(total > 0 ? (int)(done * 100 / total) : 100,
                 Strings.T("progress.download", Strings.Size(done), Strings.Size(total), Strings.Speed(speed)));
         }, ct);
     }
