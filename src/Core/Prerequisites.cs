@@ -69,8 +69,7 @@ public static class Prerequisites
     public static PrereqStatus Check(string gameExeDir)
     {
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("the runtime check reads the Windows registry");
-        bool arm64 = RuntimeInformation.OSArchitecture == Architecture.Arm64;
-        string arch = arm64 ? "arm64" : "x64";
+        string arch = Arch;
         var registry = RegistryVersion(arch);
         var system = Environment.GetFolderPath(Environment.SpecialFolder.System);
         var dlls = VcDlls.Select(d => Path.Combine(system, d)).ToList();
@@ -86,9 +85,9 @@ public static class Prerequisites
                 : loads ? VcState.Ok : VcState.Broken,
             Registry = registry,
             Arch = arch,
-            Arm64 = arm64,
+            Arm64 = arch == "arm64",
             InstallerPresent = installer is not null,
-            InstallerUsable = installer is not null && FileVersion(installer) is { } v && v >= RequiredVc,
+            InstallerUsable = installer is not null && RecentEnough(installer),
             InstallerBytes = installer is null ? 0 : new FileInfo(installer).Length,
             DllFilesOk = filesOk,
             MediaFeaturePack = File.Exists(Path.Combine(system, "mfplat.dll")),
@@ -100,11 +99,10 @@ public static class Prerequisites
     public static VcInstallResult InstallVcRedist(string dir, bool repair)
     {
         if (!OperatingSystem.IsWindows()) return new(InstallLaunch.StartFailed, 0);
-        string arch = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "arm64" : "x64";
-        var installer = FindInstaller(dir, arch);
+        var installer = FindInstaller(dir, Arch);
         if (installer is null) return new(InstallLaunch.NoInstaller, 0);
         if (!SignedByMicrosoft(installer)) return new(InstallLaunch.BadSignature, 0);
-        if (FileVersion(installer) is not { } version || version < RequiredVc) return new(InstallLaunch.InstallerTooOld, 0);
+        if (!RecentEnough(installer)) return new(InstallLaunch.InstallerTooOld, 0);
         try
         {
             using var process = Process.Start(new ProcessStartInfo(installer, (repair ? "/repair" : "/install") + " /passive /norestart")
@@ -169,6 +167,12 @@ public static class Prerequisites
         if (ran < QuickExit && RuntimeFailures.Contains(code)) return GameExitKind.Prerequisite;
         return GameExitKind.None;
     }
+
+    /// <summary>The runtime's architecture on this PC: "x64" or "arm64".</summary>
+    private static string Arch => RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "arm64" : "x64";
+
+    /// <summary>The bundled installer is at least the required version.</summary>
+    private static bool RecentEnough(string installer) => FileVersion(installer) is { } v && v >= RequiredVc;
 
     /// <summary>The official installer bundled with the game: beside its executable, or where Unreal
     /// Engine packages put it.</summary>

@@ -67,7 +67,7 @@ public sealed class UpdateController
     public string GameExecutablePath => Path.Combine(GameDirectory, config.GameExecutable);
     /// <summary>The version recorded in the game folder.</summary>
     public string? InstalledVersion => PatchUtils.GetCurrentAppVersion(GameApp, GameDirectory);
-    public bool GameInstalled => InstalledVersion is not null;
+    public bool GameInstalled => Maintenance.IsGameFolder(GameDirectory);
 
     /// <summary>The launcher's own version: the one recorded beside it, else its assembly's.</summary>
     private static string LauncherVersion =>
