@@ -10,7 +10,7 @@ public static class TrayMenuStyle
     private static readonly Color Ink = ColorTranslator.FromHtml("#E6E2DA");
     private static readonly Color Line = ColorTranslator.FromHtml("#2A2E33");
     private static readonly Color Accent = ColorTranslator.FromHtml("#E0772E");
-    // The accent tint over the surface, solid: menus do not blend.
+    // The accent at about a quarter over the surface, worked out as one opaque colour.
     private static readonly Color Selected = Color.FromArgb(70, 45, 29);
 
     /// <summary>Dark background, border and highlight for the menu itself.</summary>

@@ -133,7 +133,8 @@ public static class Maintenance
 
     /// <summary>
     /// Copies the game with byte progress and removes the old folder only once everything arrived. A copy
-    /// that fails takes back what it wrote and leaves the old folder whole.
+    /// that fails deletes the target when it made it, else the files it wrote there (folders it created in
+    /// it stay), and leaves the old folder whole.
     /// </summary>
     public static void MoveGame(string from, string to, IProgress<(long Done, long Total)> progress, CancellationToken ct)
     {

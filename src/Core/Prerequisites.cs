@@ -60,9 +60,8 @@ public static class Prerequisites
         { 0xC0000135, 0xC000007B, 0xC0000139, 0xC0000138, 0xC0000142, 0xC06D007E, 0xC06D007F };
     /// <summary>A file could not be read or mapped as it is on disk.</summary>
     private static readonly HashSet<uint> DamagedImage = new() { 0xC0000006, 0xC000012F, 0xC0000221, 0xC0000020 };
-    /// <summary>Right after start these point at a mismatched runtime: an access violation (an older
-    /// msvcp140 beside a newer vcruntime), the runtime's fail-fast, or abort().</summary>
-    private static readonly HashSet<uint> RuntimeFailures = new() { 0xC0000005, 0xC0000409, 3 };
+    /// <summary>A run shorter than this that ends with any non-zero code points at the runtime: an access
+    /// violation (an older msvcp140 beside a newer vcruntime), the runtime's fail-fast, abort() and the like.</summary>
     private static readonly TimeSpan QuickExit = TimeSpan.FromSeconds(30);
 
     /// <summary>Looks at the runtime and the bundled installer. Windows only: it reads the registry.</summary>
@@ -164,7 +163,7 @@ public static class Prerequisites
         uint code = unchecked((uint)exitCode);
         if (LoaderFailures.Contains(code)) return GameExitKind.DllLoad;
         if (DamagedImage.Contains(code)) return GameExitKind.DamagedFiles;
-        if (ran < QuickExit && RuntimeFailures.Contains(code)) return GameExitKind.Prerequisite;
+        if (ran < QuickExit && code != 0) return GameExitKind.Prerequisite;
         return GameExitKind.None;
     }
 

@@ -67,8 +67,11 @@ public sealed class SessionKeyHandoff : IDisposable
         }
     }
 
+    /// <summary>Also closes the client handle when the start failed before <see cref="Deliver"/>: disposing the
+    /// pipe alone leaves a handed-out handle open, and every later child would inherit it.</summary>
     public void Dispose()
     {
+        pipe?.DisposeLocalCopyOfClientHandle();
         pipe?.Dispose();
         pipe = null;
         CryptographicOperations.ZeroMemory(oneTimeKey);

@@ -23,8 +23,8 @@ public sealed class UpdateController
     private volatile bool timedOut;
     private volatile bool shutdown;
     private volatile bool forceInstall;
-    // Set when the game failed in a way that points at damaged files; cleared once a hash compare found
-    // nothing or a patch went through.
+    // Set when the game failed in a way that points at damaged files; cleared once a patch or verify, which
+    // hash every file while it is set, went through.
     private volatile bool fullVerify;
     private long lastProgress;
 
@@ -86,14 +86,15 @@ public sealed class UpdateController
         return CheckGameFiles(ct);
     });
 
-    /// <summary>A visible pass that installs what it finds.</summary>
+    /// <summary>A visible pass that applies a newer launcher and patches a game update at once; a missing
+    /// game is only offered (the window consumes the flag on NotInstalled).</summary>
     public void CheckAndInstallNow()
     {
         forceInstall = true;
         if (!StartPass(false)) forceInstall = false;
     }
 
-    /// <summary>Returns and clears the one-shot "install what the check finds" flag.</summary>
+    /// <summary>Returns and clears the one-shot "patch what the check finds" flag.</summary>
     public bool ConsumeForceInstall()
     {
         bool force = forceInstall;
@@ -109,14 +110,15 @@ public sealed class UpdateController
 
     public void ResetOperation() => Operation = "";
 
-    /// <summary>The next game check compares hashes, so damaged files show up as an update.</summary>
+    /// <summary>The next game check reports the installed game as needing a patch, and that patch hashes
+    /// every file, so damaged ones are fetched again.</summary>
     public void RequestFullVerify()
     {
         fullVerify = true;
         Log.Write("updater: full verification requested");
     }
 
-    /// <summary>Puts the new launcher beside the running one and restarts into it.</summary>
+    /// <summary>Replaces the launcher's files in place, the running ones renamed aside, and restarts into it.</summary>
     public void UpdateLauncher() => Run("launcher", false, UpdateLauncherFiles);
 
     /// <summary>Stops the running pass; it ends in Failed with err.timeout or err.cancelled.</summary>
@@ -139,7 +141,8 @@ public sealed class UpdateController
 
     private bool StartPass(bool quiet) => Run("check", quiet, async ct =>
     {
-        Raise(UpdateState.Starting);
+        // A quiet pass raises only its checking states and its verdict; Starting would lock the Play button.
+        if (!quiet) Raise(UpdateState.Starting);
         Raise(UpdateState.CheckingLauncher);
         if (await CheckLauncher(ct) && (autoUpdate() || forceInstall))
             return await UpdateLauncherFiles(ct);
@@ -217,19 +220,19 @@ public sealed class UpdateController
         var release = await patcher.FetchVersionInfoAsync(ct);
         AvailableVersion = release.Version;
         string? installed = PatchUtils.GetCurrentAppVersion(GameApp, dir);
-        bool hashAll = fullVerify && installed is not null;
-        // The same version needs no file compare unless a full verification was asked for.
-        var changes = hashAll || installed != release.Version
-            ? await patcher.FindChangesAsync(release, dir, hashAll, CheckProgress, ct)
+        // The same version needs no file compare unless a full verification was asked for. The check never
+        // hashes: a pending full verification is left to the patch, which hashes under Patching with progress.
+        var changes = fullVerify || installed != release.Version
+            ? await patcher.FindChangesAsync(release, dir, false, CheckProgress, ct)
             : new List<VersionFile>();
-        if (hashAll && changes.Count == 0) fullVerify = false;
         DownloadSize = Sum(changes);
         if (installed is null)
         {
             GameUpdatePending = false;
             return (UpdateState.NotInstalled, "");
         }
-        GameUpdatePending = changes.Count > 0;
+        // Another version is an update even with no file to fetch: the patch records it.
+        GameUpdatePending = changes.Count > 0 || installed != release.Version || fullVerify;
         if (GameUpdatePending) return (UpdateState.UpdateAvailable, "");
         if (!File.Exists(GameExecutablePath))
         {

@@ -12,7 +12,8 @@ public delegate void DownloadFileCompletedEventHandler(bool cancelled, Exception
 /// <summary>Bytes written so far and the total, -1 when the server sent no length.</summary>
 public delegate void DownloadProgressChangedEventHandler(long bytesReceived, long totalBytes);
 
-/// <summary>What a handler last knew about its download.</summary>
+/// <summary>The handler contract's progress slot. It holds nothing here: progress goes through
+/// <see cref="IDownloadHandler.OnDownloadFileProgressChange"/>.</summary>
 public sealed class DownloadProgress
 {
 }

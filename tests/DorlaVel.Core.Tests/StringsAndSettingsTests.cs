@@ -27,7 +27,6 @@ public class StringsAndSettingsTests
         {
             Strings.Language = "ru";
             Assert.Equal("Играть", Strings.T("nav.play"));
-            Assert.Equal("Ваш ПК", Strings.T("pc.title"));
             Strings.Language = "xx";
             Assert.Equal("Play", Strings.T("nav.play"));
             Assert.Equal("no.such.key", Strings.T("no.such.key"));

@@ -71,6 +71,9 @@ public class UpdateControllerTests
     public async Task AMissingGameIsFoundThenInstalledAndRecorded()
     {
         long size = PublishGame("1.0", Exe, Pak);
+        // The background recheck raises no Starting, which would lock the Play button.
+        Assert.Equal(new[] { UpdateState.CheckingLauncher, UpdateState.CheckingGame, UpdateState.NotInstalled },
+            (await Pass(() => updater.Start(true))).Select(s => s.State));
 
         var check = await Pass(() => updater.Start(false));
         Assert.Equal(new[] { UpdateState.Starting, UpdateState.CheckingLauncher, UpdateState.CheckingGame, UpdateState.NotInstalled },
@@ -102,6 +105,13 @@ public class UpdateControllerTests
         Assert.Equal("1.1", updater.InstalledVersion);
         Assert.False(updater.GameUpdatePending);
         Assert.Equal(newPak.Item2, File.ReadAllBytes(Path.Combine(gameDir, "Content", "Paks", "data.pak")));
+
+        // A new version with the same files is still an update, and the patch records it.
+        PublishGame("1.2", Exe, newPak);
+        Assert.Equal(UpdateState.UpdateAvailable, (await Pass(updater.CheckGame)).Last().State);
+        Assert.Equal(0, updater.DownloadSize);
+        await Pass(updater.PatchGame);
+        Assert.Equal("1.2", updater.InstalledVersion);
     }
 
     [Fact]
@@ -118,12 +128,16 @@ public class UpdateControllerTests
         Assert.False(updater.LastPatchWasNoop);
         Assert.Equal(Pak.Item2, File.ReadAllBytes(pak));
 
+        // A clean verify is no update: the record, whose time is the "last update", stays as it was.
+        var record = PatchUtils.GetVersionRecordPath(UpdateController.GameApp, gameDir);
+        var written = File.GetLastWriteTimeUtc(record);
         await Pass(updater.VerifyGame);
         Assert.True(updater.LastPatchWasNoop);
+        Assert.Equal(written, File.GetLastWriteTimeUtc(record));
     }
 
     [Fact]
-    public async Task AFullVerifyTurnsADamagedFileIntoAPendingUpdate()
+    public async Task AFullVerifyHoldsTheGameForAPatchThatHashesEveryFile()
     {
         PublishGame("1.0", Exe, Pak);
         await Pass(updater.PatchGame);
@@ -133,7 +147,11 @@ public class UpdateControllerTests
         updater.RequestFullVerify();
         Assert.Equal(UpdateState.UpdateAvailable, (await Pass(updater.CheckGame)).Last().State);
         Assert.True(updater.GameUpdatePending);
-        Assert.Equal(Pak.Item2.Length, updater.DownloadSize);
+        Assert.Equal(0, updater.DownloadSize); // the check hashed nothing; the patch does
+
+        Assert.Equal(UpdateState.Ready, (await Pass(updater.PatchGame)).Last().State);
+        Assert.Equal(Pak.Item2, File.ReadAllBytes(Path.Combine(gameDir, "Content", "Paks", "data.pak")));
+        Assert.Equal(UpdateState.Ready, (await Pass(updater.CheckGame)).Last().State);
     }
 
     [Fact]
