@@ -1693,7 +1693,7 @@ public partial class MainWindow : Window
     // The sign-in options offered by the service, limited to the browser providers above.
     async Task LoadProviders()
     {
-        // A failure here throws to the caller; with no providers loaded, SignedOut tries again.
+        // AuthProviders gives an empty list on any failure; with no providers loaded, SignedOut tries again.
         var all = await api.AuthProviders();
         // Only keys in the fixed provider set are shown; anything else the service lists is
         // dropped, and entries with no key are skipped.

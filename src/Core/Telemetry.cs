@@ -497,7 +497,8 @@ namespace DorlaVel.Core
             catch (Exception ex) { stopped = true; Log.Write("telemetry shutdown: " + ex.GetType().Name); }
         }
 
-        public void Dispose() { Shutdown(); }
+        /// <summary>Shutdown, then releases the HTTP client and the send gate.</summary>
+        public void Dispose() { Shutdown(); http?.Dispose(); sending.Dispose(); }
 
         private static string PendingPath { get { return Path.Combine(UserData.Directory, "telemetry-pending.json"); } }
 
