@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Linq;
-using System.Net.Http;
 using System.Windows;
 using System.Windows.Media;
 using DorlaVel.Core;

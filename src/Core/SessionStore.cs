@@ -2,7 +2,6 @@ using System.Text;
 using System;
 using System.Security.Cryptography;
 using System.IO;
-using GameLauncherCore;
 
 namespace DorlaVel.Core;
 

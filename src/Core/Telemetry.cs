@@ -11,7 +11,6 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using GameLauncherCore;
 
 namespace DorlaVel.Core
 {

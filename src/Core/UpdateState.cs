@@ -1,12 +1,3 @@
-using System.Security.Cryptography;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.IO.Compression;
-using GameLauncherCore;
-
 namespace DorlaVel.Core;
 
 /// <summary>

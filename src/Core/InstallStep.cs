@@ -1,8 +1,3 @@
-using System.Security.Cryptography;
-using System.IO.Compression;
-using Microsoft.Win32;
-using GameLauncherCore;
-
 namespace DorlaVel.Core;
 
 /// <summary>
