@@ -102,7 +102,7 @@ namespace DorlaVel
     }
 
     /// A news post as shown in the list.
-    public sealed class NewsVm : System.ComponentModel.INotifyPropertyChanged
+    public sealed class NewsVm : INotifyPropertyChanged
     {
         public string Title { get; set; }
         public string Excerpt { get; set; }
@@ -112,12 +112,12 @@ namespace DorlaVel
         public string ImageUrl { get; set; }
 
         // Raises a change notification so the card updates when the image is set later.
-        private System.Windows.Media.ImageSource image;
+        private ImageSource image;
         /// <summary>
         /// The setter always raises the event, even when the value is unchanged.
         /// </summary>
-        public System.Windows.Media.ImageSource Image { get => image; set { image = value; PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Image))); } }
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        public ImageSource Image { get => image; set { image = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Image))); } }
+        public event PropertyChangedEventHandler PropertyChanged;
     }
 
     /// A grant shown as a left and a right text.

@@ -80,7 +80,7 @@ public partial class MainWindow : Window
         // build time is only a fallback for a source or dev run where no record exists yet.
         string? recorded = null;
         // A failure to read the recorded version is treated as no record.
-        try { recorded = GameLauncherCore.PatchUtils.GetCurrentAppVersion("Launcher", LauncherConfig.LauncherDirectory); }
+        try { recorded = GameLauncherCore.PatchUtils.GetCurrentAppVersion(UpdateController.LauncherApp, LauncherConfig.LauncherDirectory); }
         catch { }
         // The assembly fallback uses three parts, e.g. 1.4.2; if that is missing too, "1.0.0" is
         // used.
@@ -181,7 +181,7 @@ public partial class MainWindow : Window
     {
         // Waiting for ApplicationIdle lets the tab switch lay out and render before the capture;
         // the 700 ms after it covers images and animations.
-        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
         await Task.Delay(700);
         var source = (FrameworkElement)Content;
         source.UpdateLayout();
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
         enc.Frames.Add(BitmapFrame.Create(bmp));
         // The file name carries the language, so one run per language gives separate sets of
         // shots.
-        using var fs = System.IO.File.Create(Path.Combine(dir, $"launcher_{Strings.Language}_{name}.png"));
+        using var fs = File.Create(Path.Combine(dir, $"launcher_{Strings.Language}_{name}.png"));
         enc.Save(fs);
     }
 
@@ -421,7 +421,7 @@ public partial class MainWindow : Window
 
         // -1 when nothing was detected or the PC is below the minimum; no column is highlighted
         // then.
-        int Mark = tier >= 0 ? tier.Value : -1;
+        int mark = tier >= 0 ? tier.Value : -1;
 
         // columns: parameter | Minimum | Recommended | Epic | Cinematic
         string os = "Windows 10/11 " + Strings.T("req.bit");
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
         for (int i = 0; i <= rows.Length; i++) g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         var line = (Brush)FindResource("Line");
-        var tint = new SolidColorBrush(System.Windows.Media.Color.FromArgb(20, 192, 88, 31)); // the detected column
+        var tint = new SolidColorBrush(Color.FromArgb(20, 192, 88, 31)); // the detected column
 
         Border Cell(int row, int col, UIElement child, Brush? bg = null)
         {
@@ -467,7 +467,7 @@ public partial class MainWindow : Window
                 Padding = new Thickness(14, row == 0 ? 12 : 9, 14, row == 0 ? 12 : 9),
                 BorderBrush = line,
                 BorderThickness = new Thickness(0, 0, 0, row < rows.Length ? 1 : 0),
-                Background = bg ?? (col > 0 && col - 1 == Mark ? tint : null),
+                Background = bg ?? (col > 0 && col - 1 == mark ? tint : null),
             };
             Grid.SetRow(b, row);
             Grid.SetColumn(b, col);
@@ -491,19 +491,19 @@ public partial class MainWindow : Window
         for (int c = 0; c < 4; c++)
         {
             var head = new StackPanel();
-            head.Children.Add(Txt(Up(cols[c].Item1), "Head", 14, c == Mark ? "Accent" : "Ink", FontWeights.SemiBold));
+            head.Children.Add(Txt(Up(cols[c].Item1), "Head", 14, c == mark ? "Accent" : "Ink", FontWeights.SemiBold));
             var sub = Txt(cols[c].Item2, "Mono", 10, "Muted");
             sub.Margin = new Thickness(0, 3, 0, 0);
             head.Children.Add(sub);
             // The highlighted header gets an extra "this PC" line, so header heights differ only
             // in that column.
-            if (c == Mark)
+            if (c == mark)
             {
                 var mine = Txt("● " + Up(Strings.T("pc.title")), "Mono", 10, "Accent");
                 mine.Margin = new Thickness(0, 5, 0, 0);
                 head.Children.Add(mine);
             }
-            Cell(0, c + 1, head, c == Mark ? tint : surface);
+            Cell(0, c + 1, head, c == mark ? tint : surface);
         }
         for (int r = 0; r < rows.Length; r++)
         {
@@ -553,7 +553,7 @@ public partial class MainWindow : Window
             DialogComment.Text = "";
             // Focus is posted at Input priority, after the panel has become visible and can take
             // it.
-            Dispatcher.BeginInvoke(() => DialogComment.Focus(), System.Windows.Threading.DispatcherPriority.Input);
+            Dispatcher.BeginInvoke(() => DialogComment.Focus(), DispatcherPriority.Input);
         }
         DialogLayer.Visibility = Visibility.Visible;
         // The returned task completes only through Dialog_Click, with "ok", "alt" or "cancel".
@@ -886,7 +886,7 @@ public partial class MainWindow : Window
                 // shows what the player has, then put the cursor where his action continues.
                 TabProfile.IsChecked = true;
                 // Focus is posted so it lands after the profile tab has become visible.
-                Dispatcher.BeginInvoke(() => KeyBox.Focus(), System.Windows.Threading.DispatcherPriority.Input);
+                Dispatcher.BeginInvoke(() => KeyBox.Focus(), DispatcherPriority.Input);
                 // Refreshed after the tab switch, so the page is already shown while /me runs.
                 await RefreshAccount();
                 break;
@@ -1025,7 +1025,7 @@ public partial class MainWindow : Window
             SetStatus(ex.Message);
             // A launch that cannot run at all (corrupt EXE, damaged image) forces the next pass
             // to a full verification.
-            if (ex is System.ComponentModel.Win32Exception or BadImageFormatException)
+            if (ex is Win32Exception or BadImageFormatException)
                 updater.RequestFullVerify();
         }
         finally
