@@ -161,7 +161,7 @@ public partial class MainWindow : Window
     {
         Directory.CreateDirectory(dir);
         // A fixed 6 s wait for news and images; the shots are taken whether or not they arrived.
-        await Task.Delay(6000); // let the news load
+        await Task.Delay(6000);
         var tabs = new[] { (TabPlay, "1_play"), (TabNews, "2_news"), (TabProfile, "3_profile"), (TabSettings, "4_settings") };
         foreach (var (tab, name) in tabs)
         {
@@ -307,8 +307,6 @@ public partial class MainWindow : Window
         {
             MBps = v, Label = v == 0 ? Strings.T("settings.speedNone") : $"{v} {Strings.T("unit.mbps")}"
         }).ToList();
-        // Refilling the list fires SelectionChanged; suppress handling until the choice,
-        // not the list, drives settings.
         var before = uiReady;
         // SelectionChanged fires while the list is replaced and the item reselected; with uiReady
         // lowered the handler cannot save a half-built choice or reset the throttle.
@@ -357,8 +355,6 @@ public partial class MainWindow : Window
         AboutPath.Text = GameDirectory;
         AboutPath.ToolTip = GameDirectory;
 
-        // counting the folder on the UI thread would stall the window; both numbers are
-        // computed off the thread
         string dir = GameDirectory;
         // Both numbers are computed on a worker thread; a large folder scan would otherwise freeze
         // the window.
@@ -664,14 +660,13 @@ public partial class MainWindow : Window
         base.OnClosed(e);
         // Sent after the window is gone; with the launcher living in the tray this usually runs
         // only on Exit.
-        telemetry.Shutdown(); // tray-resident, so this is normally the last moment
+        telemetry.Shutdown();
     }
 
     // ----------------------------------------------------------------- navigation
 
     void Tab_Checked(object sender, RoutedEventArgs e)
     {
-        // Checked fires for the default tab during InitializeComponent.
         if (PagePlay is null) return; // InitializeComponent fires this before the pages exist
         PagePlay.Visibility = TabPlay.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         PageNews.Visibility = TabNews.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
@@ -852,7 +847,7 @@ public partial class MainWindow : Window
     {
         // Progress outside patching and launcher updates belongs to a check; showing it would make
         // the bar jump.
-        if (updater.State != UpdateState.Patching && updater.State != UpdateState.UpdatingLauncher) return; // check mode
+        if (updater.State != UpdateState.Patching && updater.State != UpdateState.UpdatingLauncher) return;
         Progress.IsIndeterminate = false;
         // A null detail means a percentage; a text detail only updates the line under the bar.
         if (detail is null) { Progress.Value = percent; ProgressText.Text = percent + "%"; }
@@ -866,7 +861,7 @@ public partial class MainWindow : Window
             case "btn.install":
             case "btn.updateGame":
                 // An explicit click always patches, even with auto-update off.
-                updater.PatchGame(); // explicit user action; not gated by the auto-update flag
+                updater.PatchGame();
                 break;
             case "btn.updateLauncher":
                 updater.UpdateLauncher();
@@ -898,7 +893,7 @@ public partial class MainWindow : Window
     async Task Play()
     {
         // Without a profile Play only points to sign-in; no check or ticket request runs.
-        if (me is null) // no account yet: the profile page asks for a sign-in
+        if (me is null)
         {
             TabProfile.IsChecked = true;
             ShowToast(Strings.T("play.needLogin"));
@@ -1056,7 +1051,7 @@ public partial class MainWindow : Window
                 {
                     int code;
                     // ExitCode throws when the process has not exited; that event is ignored.
-                    try { code = game.ExitCode; } catch { return; } // not exited after all
+                    try { code = game.ExitCode; } catch { return; }
 
                     // Run time is measured from the launcher's own start call, not from the game's
                     // start time.
@@ -1064,7 +1059,7 @@ public partial class MainWindow : Window
                     var kind = Prerequisites.ClassifyGameExit(code, ran);
                     // A normal session ends silently; only short runs or loader and runtime codes
                     // go on to the checks below.
-                    if (kind == GameExitKind.None) return; // closed by the player after a session
+                    if (kind == GameExitKind.None) return;
 
                     Log.Write($"game exited with code {code} ({Prerequisites.CodeText(code)}) after {ran.TotalSeconds:0} s: {kind}");
                     // Damaged files skip the runtime dialog: a full verification is requested and
@@ -1121,7 +1116,6 @@ public partial class MainWindow : Window
         try { status = await CheckPrerequisites(); }
         catch (Exception ex)
         {
-            // A check that cannot run must not lock the player out; the game then reports its own error.
             Log.Write("prereq check: " + ex);
             return true;
         }
@@ -1150,7 +1144,7 @@ public partial class MainWindow : Window
 
         // The process may be in the tray after an "after launch" setting; the dialog needs the
         // window on screen.
-        ShowFromTray(); // the dialog belongs on the screen, not in the tray balloon
+        ShowFromTray();
         // Raising launching disables Play and stops the update timer and manual checks from
         // starting a pass while the dialogs are open.
         launching = true;
@@ -1285,7 +1279,7 @@ public partial class MainWindow : Window
                         return false;
                     // A break leaves the switch, not the loop, so the while runs the installer
                     // once more.
-                    break; // try the same installer once more
+                    break;
                 }
                 case InstallStep.NoInstaller:
                     await ShowInstallerProblem("prereq.noInstaller", args);
@@ -1298,12 +1292,12 @@ public partial class MainWindow : Window
                     return false;
                 // Also reached when the installer reported success but the system check afterwards
                 // still fails.
-                default: // Failed, or success reported but the system still fails the check
+                default:
                 {
                     string? choice = await Confirm(title, Strings.T("prereq.failed", PrereqArgs(status, code)),
                         ok: Strings.T("prereq.retry"), alt: Strings.T("prereq.site"), cancel: Strings.T("prereq.cancel"));
                     // "ok" retries the same installer; the site link and cancel both end the loop.
-                    if (choice == "ok") break; // try the same installer once more
+                    if (choice == "ok") break;
                     if (choice == "alt")
                         OpenUrl("https://learn.microsoft.com/cpp/windows/latest-supported-vc-redist");
                     return false;
@@ -1424,7 +1418,7 @@ public partial class MainWindow : Window
         bool inFlight = updater.IsBusy && IsCheckState(updater.State);
         // A busy updater that is not checking (patching, installing, launcher update) is no
         // freshness check, so its current state goes back unchanged and Play decides on it.
-        if (updater.IsBusy && !inFlight) return updater.State; // patching/install are not a freshness check
+        if (updater.IsBusy && !inFlight) return updater.State;
         var done = new TaskCompletionSource<UpdateState>(TaskCreationOptions.RunContinuationsAsynchronously);
         void onState(UpdateState s, string d) { if (!IsCheckState(s)) done.TrySetResult(s); }
         updater.StateChanged += onState;
@@ -1475,7 +1469,7 @@ public partial class MainWindow : Window
             var result = await api.Me();
             // The epoch changes on sign-out, sign-in and redeem; a /me answer that started before
             // any of these is dropped so it cannot bring back the previous account or access.
-            if (epoch != accountEpoch) return; // sign-out/login happened while /me was on the wire
+            if (epoch != accountEpoch) return;
             me = result;
         }
         catch (ApiException ex) when (ex.IsUnauthorized)
@@ -1553,7 +1547,6 @@ public partial class MainWindow : Window
     protected override void OnActivated(EventArgs e)
     {
         base.OnActivated(e);
-        // Activation refreshes at most every 30 s, and only with a token.
         if (uiReady && !string.IsNullOrEmpty(api.Token) && DateTime.UtcNow - lastAccountCheck > TimeSpan.FromSeconds(30))
             _ = RefreshAccount();
     }
@@ -1567,7 +1560,7 @@ public partial class MainWindow : Window
         SessionStore.Clear();
         // Without this bump an in-flight /me could finish after the sign-out and paint the old
         // account back in.
-        accountEpoch++; // invalidate any in-flight /me so it cannot repaint the signed-out state
+        accountEpoch++;
         AccessRefreshError.Visibility = Visibility.Collapsed;
         RenderAccount();
         // Providers are fetched again only when none are loaded, e.g. when the first fetch at
@@ -1680,7 +1673,7 @@ public partial class MainWindow : Window
         settings.Save();
         // Bumped after the token is set, so a /me from the previous session, still pending, is
         // discarded when it returns.
-        accountEpoch++; // an earlier in-flight /me must not repaint over this sign-in
+        accountEpoch++;
         me = new ApiClient.MeResult { User = r.User, Access = r.Access };
         PasswordBox.Clear();
         LoginError.Visibility = Visibility.Collapsed;
@@ -1845,7 +1838,7 @@ public partial class MainWindow : Window
         telemetry.Track("logout");
         // Flushed while the token still exists, so the logout event is sent under the account;
         // waits at most 1.5 s.
-        await telemetry.FlushNow(TimeSpan.FromSeconds(1.5)); // before the token below is gone
+        await telemetry.FlushNow(TimeSpan.FromSeconds(1.5));
         // The server session is ended before the local sign-out clears the token.
         await api.Logout();
         SignedOut();
@@ -1871,7 +1864,7 @@ public partial class MainWindow : Window
             KeyBox.Clear();
             // The redeem answer already carries the new access; a /me started earlier would
             // otherwise replace it with the pre-redeem state.
-            accountEpoch++; // a /me that started before the redeem must not overwrite the grant
+            accountEpoch++;
             // With no profile loaded yet, the access is not stored here; the next /me brings it.
             if (me is not null) me.Access = r.Access;
             RenderAccount();
@@ -2013,8 +2006,6 @@ public partial class MainWindow : Window
         // nothing installed: remember the folder and let the next check install there
         if (!updater.GameInstalled || !Maintenance.IsGameFolder(GameDirectory))
         {
-            // With nothing installed, only the setting changes and the next check installs into
-            // the new folder.
             settings.InstallFolder = target;
             settings.Save();
             updater.CheckGame();
@@ -2144,7 +2135,7 @@ public partial class MainWindow : Window
             int status = ex is ReportSendException rx ? rx.Status : -1;
             Log.Write($"report failed ({status}): {ex.Message}");
             // With no zip there is nothing to save or show, so only a toast is given.
-            if (zip is null) { ShowToast(ex.Message); return; } // the zip was not even built
+            if (zip is null) { ShowToast(ex.Message); return; }
             // The status is clamped to 0 or more for telemetry, and the message is sanitized
             // before it is sent.
             telemetry.Track("report_fail", new Dictionary<string, object?> { ["status"] = Math.Max(0, status), ["error"] = TelemetryFormat.SanitizeError(ex.Message) });

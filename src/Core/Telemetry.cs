@@ -440,7 +440,7 @@ namespace DorlaVel.Core
                 // A 401 or 403 with a token is retried once without a token; the server's answer
                 // to that retry decides the result.
                 if ((code == 401 || code == 403) && !string.IsNullOrEmpty(token))
-                    code = await Post(json, null, ct).ConfigureAwait(false); // stale token: retry once anonymous
+                    code = await Post(json, null, ct).ConfigureAwait(false);
                 if (code >= 200 && code < 300) return true;
                 // 408 and 429 are retried later. Every other 4xx is treated as done so a rejected
                 // batch cannot block the queue.
