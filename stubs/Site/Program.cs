@@ -207,7 +207,7 @@ static byte[] Placeholder(int width, int height)
     w.Write(stride * height);
     w.Write(new byte[16]);
     var row = new byte[stride];
-    for (int x = 0; x < width; x++) (row[x * 3], row[x * 3 + 1], row[x * 3 + 2]) = ((byte)0x24, (byte)0x1A, (byte)0x13);
+    for (int x = 0; x < width; x++) (row[x * 3], row[x * 3 + 1], row[x * 3 + 2]) = (0x24, 0x1A, 0x13);
     for (int y = 0; y < height; y++) w.Write(row);
     w.Flush();
     return bmp.ToArray();
