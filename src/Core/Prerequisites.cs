@@ -19,7 +19,7 @@ public sealed class PrereqStatus
     public Version? Registry { get; init; }
     /// <summary>"x64" or "arm64".</summary>
     public string Arch { get; init; } = "x64";
-    public bool Arm64 { get; init; }
+    public bool Arm64 => Arch == "arm64";
     public bool InstallerPresent { get; init; }
     /// <summary>The bundled installer is at least the required version.</summary>
     public bool InstallerUsable { get; init; }
@@ -84,7 +84,6 @@ public static class Prerequisites
                 : loads ? VcState.Ok : VcState.Broken,
             Registry = registry,
             Arch = arch,
-            Arm64 = arch == "arm64",
             InstallerPresent = installer is not null,
             InstallerUsable = installer is not null && RecentEnough(installer),
             InstallerBytes = installer is null ? 0 : new FileInfo(installer).Length,
